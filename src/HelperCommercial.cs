@@ -6,7 +6,6 @@ using Torritix.DordeTor.Client.SecurityHelper;
 using Torritix.DordeTor.Client.ServiceRegistry;
 using Torritix.DordeTor.Client.SystemInformation.RDP;
 using Torritix.DordeTor.Client.Utilities;
-using Torritix.DordeTor.Client.Utilities.Resources;
 using System;
 
 namespace Torritix.DordeTor.Client.Plugin.ServiceMsp

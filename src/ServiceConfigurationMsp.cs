@@ -16,6 +16,8 @@ using System.Threading.Tasks;
 using System.Runtime.Versioning;
 using System.Linq;
 using System.Collections.Generic;
+using System.ServiceProcess;
+using Torritix.Client.Framework.Contracts;
 
 namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 {
@@ -89,6 +91,20 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// Instance variable to the FourteenDaysWorkFlowJob
         /// </summary>
         private IFourteenDaysWorkFlowJob _fourteenDaysWorkFlowJob;
+        /// <summary>
+        /// Hands the session change reason to each session change handler resolved for this device.
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e">The reason is the event data.</param>
+        private void OnUserSessionChange(object sender, EventManagerArgs e)
+        {
+            var handlers = new object[] { ShortcutHandler, serviceProvider.GetService<IUiRestartHandler>(), serviceProvider.GetService<IRdpSessionRefreshHandler>() };
+            foreach (ISessionChangeHandler handler in handlers.OfType<ISessionChangeHandler>())
+            {
+                handler.HandleSessionChange((SessionChangeReason)e.Data);
+            }
+        }
+
         /// <summary>
         /// Weekly diags job
         /// </summary>
@@ -343,6 +359,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             Agent.RegisterForEvent(EScheduleEventName.FourteenDaysWorkflow.ToString(), FouteenDaysJob);
             Agent.RegisterForEvent(EScheduleEventName.OptimizeSystemNotificationJob.ToString(), ExecuteOptimizeSystemNotificationJob);
             Agent.RegisterForEvent(EScheduleEventName.WeeklyDiagsJob.ToString(), WeeklyDiagsJob);
+            Agent.RegisterForEvent(ECustomEvent.OnUserSessionChange.ToString(), OnUserSessionChange);
 
             // The null-conditional plus "== true" treats a missing PolicyManager the same as the
             // feature being off. Group-policy checks are then neither scheduled nor subscribed.

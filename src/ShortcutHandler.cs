@@ -10,7 +10,7 @@ using System.ServiceProcess;
 
 namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 {
-    public class ShortcutHandler : IShortcutHandler
+    public class ShortcutHandler : IShortcutHandler, ISessionChangeHandler
     {
         private readonly IAgent _agent;
         private readonly IPluginResolver _pluginResolver;
