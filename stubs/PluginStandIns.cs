@@ -64,7 +64,7 @@ namespace Torritix.DordeTor.Client.AgentContracts
                 JsonValue number when number.GetValueKind() == JsonValueKind.Number => number.GetValue<int>(),
                 _ => setting.ToString()
             };
-            return Task.FromResult(value);
+            return Task.FromResult<dynamic>(value);
         }
 
         public Task UpdateConfigurationFilesAsync()
