@@ -15,6 +15,20 @@ namespace Torritix.DordeTor.Client.AgentContracts
     public abstract class PluginStandIn : ServiceRegistry.IPluginController
     {
         public AgentPluginInfo GetAgentPluginInfo() => new AgentPluginInfo { PluginName = GetType().Name, PluginEnabled = true };
+
+        /// <summary>Logs a call that the stand-in only records.</summary>
+        protected Task Log(string call, params object[] args)
+        {
+            Logger.LogManager.LogCall(this, call, args);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Logs a call that the stand-in only records, answering true.</summary>
+        protected Task<bool> LogDone(string call, params object[] args)
+        {
+            Logger.LogManager.LogCall(this, call, args);
+            return Task.FromResult(true);
+        }
     }
 
     public class CentralDataStoreStandIn : PluginStandIn, ICentralDataStore

@@ -67,17 +67,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return Task.FromResult<dynamic>(value);
         }
 
-        public Task UpdateConfigurationFilesAsync()
-        {
-            LogManager.LogCall(this, nameof(UpdateConfigurationFilesAsync));
-            return Task.CompletedTask;
-        }
+        public Task UpdateConfigurationFilesAsync() => Log(nameof(UpdateConfigurationFilesAsync));
 
-        public Task ClearFeatureStateDataSetAsync()
-        {
-            LogManager.LogCall(this, nameof(ClearFeatureStateDataSetAsync));
-            return Task.CompletedTask;
-        }
+        public Task ClearFeatureStateDataSetAsync() => Log(nameof(ClearFeatureStateDataSetAsync));
     }
 
     /// <summary>Copies each uploaded file into FOLDER/uploads/, named after the new FusId.</summary>
@@ -110,23 +102,11 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return Task.FromResult(new FusDetails { FusId = fusId });
         }
 
-        public Task ProcessHeartBeatAsync(bool isHeadless)
-        {
-            LogManager.LogCall(this, nameof(ProcessHeartBeatAsync), isHeadless);
-            return Task.CompletedTask;
-        }
+        public Task ProcessHeartBeatAsync(bool isHeadless) => Log(nameof(ProcessHeartBeatAsync), isHeadless);
 
-        public Task UploadDPPAntiVirusClientInfoAsync()
-        {
-            LogManager.LogCall(this, nameof(UploadDPPAntiVirusClientInfoAsync));
-            return Task.CompletedTask;
-        }
+        public Task UploadDPPAntiVirusClientInfoAsync() => Log(nameof(UploadDPPAntiVirusClientInfoAsync));
 
-        public Task UploadCollectionsAsync(EUploadType uploadType)
-        {
-            LogManager.LogCall(this, nameof(UploadCollectionsAsync), uploadType);
-            return Task.CompletedTask;
-        }
+        public Task UploadCollectionsAsync(EUploadType uploadType) => Log(nameof(UploadCollectionsAsync), uploadType);
     }
 
     /// <summary>Queues notifications in the data store's Notifications table.</summary>
@@ -154,29 +134,15 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return Task.FromResult(_dataStore.Change<List<NotificationResult>>("Notifications", queue => queue.RemoveAll(n => n.Name == notificationName)));
         }
 
-        public Task<bool> UpdateInBuiltTakeoverNotificationActionAsync(string takeOverNotification, EActionTaken actionTaken, int retryCount)
-        {
-            LogManager.LogCall(this, nameof(UpdateInBuiltTakeoverNotificationActionAsync), takeOverNotification, actionTaken, retryCount);
-            return Task.FromResult(true);
-        }
+        public Task<bool> UpdateInBuiltTakeoverNotificationActionAsync(string takeOverNotification, EActionTaken actionTaken, int retryCount) =>
+            LogDone(nameof(UpdateInBuiltTakeoverNotificationActionAsync), takeOverNotification, actionTaken, retryCount);
 
-        public Task<bool> UpdateWacNotificationStatusAsync(ENotificationName notificationName, ENotificationStatus status)
-        {
-            LogManager.LogCall(this, nameof(UpdateWacNotificationStatusAsync), notificationName, status);
-            return Task.FromResult(true);
-        }
+        public Task<bool> UpdateWacNotificationStatusAsync(ENotificationName notificationName, ENotificationStatus status) =>
+            LogDone(nameof(UpdateWacNotificationStatusAsync), notificationName, status);
 
-        public Task StartDbMigrationAsync(bool isUpgrade)
-        {
-            LogManager.LogCall(this, nameof(StartDbMigrationAsync), isUpgrade);
-            return Task.CompletedTask;
-        }
+        public Task StartDbMigrationAsync(bool isUpgrade) => Log(nameof(StartDbMigrationAsync), isUpgrade);
 
-        public Task ClearAllToastNotificationsAsync()
-        {
-            LogManager.LogCall(this, nameof(ClearAllToastNotificationsAsync));
-            return Task.CompletedTask;
-        }
+        public Task ClearAllToastNotificationsAsync() => Log(nameof(ClearAllToastNotificationsAsync));
     }
 
     /// <summary>Applies deployment settings to the data store; auto-upgrade is allowed by the policy feature AutoUpgrade.</summary>
@@ -208,17 +174,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return Task.FromResult(new DeploymentResult { IsDeployed = true });
         }
 
-        public Task HandleSubClientChangeAsync(DeploymentResult deploymentResult)
-        {
-            LogManager.LogCall(this, nameof(HandleSubClientChangeAsync), deploymentResult.IsDeployed);
-            return Task.CompletedTask;
-        }
+        public Task HandleSubClientChangeAsync(DeploymentResult deploymentResult) => Log(nameof(HandleSubClientChangeAsync), deploymentResult.IsDeployed);
 
-        public Task UpdateSourceTypeAsync()
-        {
-            LogManager.LogCall(this, nameof(UpdateSourceTypeAsync));
-            return Task.CompletedTask;
-        }
+        public Task UpdateSourceTypeAsync() => Log(nameof(UpdateSourceTypeAsync));
     }
 
     /// <summary>Registers and deregisters the device through the data store's RegistrationDetails.</summary>
@@ -248,17 +206,9 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return ValueTask.FromResult(true);
         }
 
-        public ValueTask<bool> GetAssetDeviceDetailsAsync()
-        {
-            LogManager.LogCall(this, nameof(GetAssetDeviceDetailsAsync));
-            return ValueTask.FromResult(true);
-        }
+        public ValueTask<bool> GetAssetDeviceDetailsAsync() => new ValueTask<bool>(LogDone(nameof(GetAssetDeviceDetailsAsync)));
 
-        public ValueTask<bool> UpdateVersionAsync()
-        {
-            LogManager.LogCall(this, nameof(UpdateVersionAsync));
-            return ValueTask.FromResult(true);
-        }
+        public ValueTask<bool> UpdateVersionAsync() => new ValueTask<bool>(LogDone(nameof(UpdateVersionAsync)));
     }
 
     /// <summary>The IoT connection is up once IoTConnectionEstablished was raised; that is kept in db/IotConnection.json.</summary>
@@ -274,11 +224,7 @@ namespace Torritix.DordeTor.Client.AgentContracts
 
         public Task<bool> GetIotConnectionStatusAsync() => Task.FromResult(_dataStore.Read<bool>("IotConnection"));
 
-        public Task SendFinalSystemRestoreStatusAsync()
-        {
-            LogManager.LogCall(this, nameof(SendFinalSystemRestoreStatusAsync));
-            return Task.CompletedTask;
-        }
+        public Task SendFinalSystemRestoreStatusAsync() => Log(nameof(SendFinalSystemRestoreStatusAsync));
     }
 
     /// <summary>
@@ -333,12 +279,6 @@ namespace Torritix.DordeTor.Client.AgentContracts
     /// <summary>The plug-ins whose calls are only logged: account, WMI, eSupport, scan, UI, site configuration and data sanitization.</summary>
     public class LoggedPluginsStandIn : PluginStandIn, IMyAccount, IWmiManager, IEsupport, IScheduleScan, IUIPlugin, ISiteConfigurationManager, IDataSanitization
     {
-        private Task Log(string call, params object[] args)
-        {
-            LogManager.LogCall(this, call, args);
-            return Task.CompletedTask;
-        }
-
         /// <summary>A new access token for each call.</summary>
         public Task<string> GetAccessTokenAsync()
         {
