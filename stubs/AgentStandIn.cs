@@ -45,11 +45,6 @@ namespace Torritix.Client.Framework.Interfaces
 
         public IPluginController GetPlugin(Type pluginType) => _plugins.FirstOrDefault(pluginType.IsInstanceOfType);
 
-        public object GetValue(string key)
-        {
-            lock (_values) { return _values.GetValueOrDefault(key); }
-        }
-
         public void DynamicValueSet(string key, object value)
         {
             lock (_values) { _values[key] = value; }

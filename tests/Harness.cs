@@ -125,6 +125,8 @@ namespace ServiceMsp.Tests
 
         public void Dispose()
         {
+            // Stops the plug-in as the agent would, which also ends its file watcher.
+            Plugin?.OnStopPlugin();
             Console.SetOut(_console);
             try
             {
