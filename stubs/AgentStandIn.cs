@@ -27,10 +27,11 @@ namespace Torritix.Client.Framework.Interfaces
             Directory.CreateDirectory(ProgramDataDir);
             Current = this;
             var dataStore = new CentralDataStoreStandIn(this);
+            var policy = new PolicyManagerStandIn(ProgramDataDir);
             _plugins = new List<IPluginController>
             {
-                dataStore, new SchedulerStandIn(dataStore), new PolicyManagerStandIn(ProgramDataDir), new FileUploadStandIn(ProgramDataDir),
-                new NotificationManagerStandIn(dataStore), new SharedPluginStandIn(dataStore, ProgramDataDir),
+                dataStore, new SchedulerStandIn(dataStore), policy, new FileUploadStandIn(ProgramDataDir),
+                new NotificationManagerStandIn(dataStore), new SharedPluginStandIn(dataStore, policy),
                 new RegistrationManagerStandIn(dataStore), new IotPluginStandIn(this, dataStore), new LoggedPluginsStandIn()
             };
         }

@@ -151,10 +151,10 @@ namespace Torritix.DordeTor.Client.AgentContracts
         private readonly CentralDataStoreStandIn _dataStore;
         private readonly PolicyManagerStandIn _policy;
 
-        public SharedPluginStandIn(CentralDataStoreStandIn dataStore, string programDataDir)
+        public SharedPluginStandIn(CentralDataStoreStandIn dataStore, PolicyManagerStandIn policy)
         {
             _dataStore = dataStore;
-            _policy = new PolicyManagerStandIn(programDataDir);
+            _policy = policy;
         }
 
         public Task<bool> IsAutoUpgradeAllowedAsync() => Task.FromResult(_policy.IsFeatureOn("AutoUpgrade"));

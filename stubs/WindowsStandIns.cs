@@ -79,8 +79,7 @@ namespace Torritix.DordeTor.Client.Utilities
             {
                 var all = ReadAll(DefaultPath);
                 string stored = all.Keys.FirstOrDefault(k => Normalize(k) == Normalize(key)) ?? key;
-                all[stored] = all.GetValueOrDefault(stored) ?? new Dictionary<string, string>();
-                all[stored][all[stored].Keys.FirstOrDefault(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name] = value;
+                all[stored] = new Dictionary<string, string>(all.GetValueOrDefault(stored) ?? new(), StringComparer.OrdinalIgnoreCase) { [name] = value };
                 File.WriteAllText(DefaultPath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
             }
         }
