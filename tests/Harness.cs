@@ -19,6 +19,8 @@ namespace ServiceMsp.Tests
     public sealed class Run : IDisposable
     {
         private readonly StringWriter _log = new();
+        // Writes to the console go through this writer, which locks itself; the log is read under the same lock.
+        private readonly TextWriter _sync;
         private readonly TextWriter _console = Console.Out;
         private readonly string _root = Path.Combine(Path.GetTempPath(), "servicemsp-tests", Guid.NewGuid().ToString("N"));
 
@@ -26,13 +28,17 @@ namespace ServiceMsp.Tests
         {
             Folder = Path.Combine(_root, "data");
             Directory.CreateDirectory(Folder);
-            Console.SetOut(_log);
+            _sync = TextWriter.Synchronized(_log);
+            Console.SetOut(_sync);
         }
 
         public string Folder { get; }
         public AgentStandIn Agent { get; private set; }
         public ServiceConfigurationMsp Plugin { get; private set; }
-        public string Log => _log.ToString();
+        public string Log
+        {
+            get { lock (_sync) { return _log.ToString(); } }
+        }
 
         public string PathOf(params string[] parts) => Path.Combine(new[] { Folder }.Concat(parts).ToArray());
 
@@ -90,7 +96,18 @@ namespace ServiceMsp.Tests
         public T Read<T>(string table)
         {
             string path = PathOf("db", table + ".json");
-            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), CentralDataStoreStandIn.JsonOptions) : default;
+            // The plug-in may be writing the table at this moment: a half-written file is read again.
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), CentralDataStoreStandIn.JsonOptions) : default;
+                }
+                catch (Exception e) when (attempt < 5 && e is IOException or JsonException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
         }
 
         public string Value(string table, string key) => Read<Dictionary<string, string>>(table)?.GetValueOrDefault(key);
