@@ -62,9 +62,8 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 
         private void DoRestartUi()
         {
-            // The stored process id is tested as a boolean value; a value that does not read as
-            // true is treated as no connected UI.
-            if (!CentralDataStore.GetAppSettingsValueAsync(EAppSetting.UiHostedProcessId).GetAsyncResult().GetBoolValueFromString())
+            // A stored process id above zero means the UI is connected.
+            if (!int.TryParse(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.UiHostedProcessId).GetAsyncResult(), out int uiProcessId) || uiProcessId <= 0)
             {
                 _logger.Warning("UI is not connected.");
             }

@@ -126,9 +126,9 @@ namespace ServiceMsp.Tests
         }
 
         [Theory]
-        [InlineData(true, "true", true, true)]
+        [InlineData(true, "4321", true, true)]
         [InlineData(true, "", true, false)]
-        [InlineData(false, "true", false, false)]
+        [InlineData(false, "4321", false, false)]
         public void RemoteConnect_RefreshesRdpAndRestartsUi_OnMspDevices(bool msp, string uiConnected, bool expectRefresh, bool expectRestart)
         {
             using var run = new Run();
