@@ -96,7 +96,10 @@ namespace Torritix.DordeTor.Client.SystemInformation.Interfaces
         DeviceDetails GetDeviceDetails();
     }
 
-    /// <summary>The current service tag and model: SystemSerialNumber and SystemProductName of the registry file's BIOS key.</summary>
+    /// <summary>
+    /// The current service tag and model: SystemSerialNumber and SystemProductName of the registry file's BIOS key;
+    /// without that key, this machine's name is the serial number.
+    /// </summary>
     public class WindowsDeviceDetailsProvider : IDeviceDetailsProvider
     {
         public const string BiosKey = @"HARDWARE\DESCRIPTION\System\BIOS";
@@ -104,7 +107,9 @@ namespace Torritix.DordeTor.Client.SystemInformation.Interfaces
         public DeviceDetails GetDeviceDetails()
         {
             var bios = RegistryFile.ReadKey(BiosKey);
-            return new DeviceDetails { ServiceTag = bios?.GetValueOrDefault("SystemSerialNumber"), Model = bios?.GetValueOrDefault("SystemProductName") };
+            return bios == null
+                ? new DeviceDetails { ServiceTag = Environment.MachineName }
+                : new DeviceDetails { ServiceTag = bios.GetValueOrDefault("SystemSerialNumber"), Model = bios.GetValueOrDefault("SystemProductName") };
         }
     }
 }

@@ -10,6 +10,7 @@ using Torritix.DordeTor.Client.DomainModel.Deployment;
 using Torritix.DordeTor.Client.DomainModel.Notification;
 using Torritix.DordeTor.Client.DomainModel.Sanitization;
 using Torritix.DordeTor.Client.Logger;
+using Torritix.DordeTor.Client.SystemInformation.Interfaces;
 
 namespace Torritix.DordeTor.Client.AgentContracts
 {
@@ -206,7 +207,13 @@ namespace Torritix.DordeTor.Client.AgentContracts
             return ValueTask.FromResult(true);
         }
 
-        public ValueTask<bool> GetAssetDeviceDetailsAsync() => new ValueTask<bool>(LogDone(nameof(GetAssetDeviceDetailsAsync)));
+        /// <summary>Stores the service tag and model that the device details provider reads.</summary>
+        public ValueTask<bool> GetAssetDeviceDetailsAsync()
+        {
+            LogManager.LogCall(this, nameof(GetAssetDeviceDetailsAsync));
+            var current = new WindowsDeviceDetailsProvider().GetDeviceDetails();
+            return ValueTask.FromResult(_dataStore.Change<DeviceDetails>("DeviceDetails", details => { details.ServiceTag = current.ServiceTag; details.Model = current.Model; }));
+        }
 
         public ValueTask<bool> UpdateVersionAsync() => new ValueTask<bool>(LogDone(nameof(UpdateVersionAsync)));
     }

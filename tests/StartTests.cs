@@ -1,5 +1,6 @@
 using Torritix.DordeTor.Client.DomainModel;
 using Torritix.DordeTor.Client.SecurityHelper;
+using Torritix.DordeTor.Client.Utilities;
 using Xunit;
 
 namespace ServiceMsp.Tests
@@ -17,7 +18,8 @@ namespace ServiceMsp.Tests
         {
             using var run = new Run();
             bool startRaised = false;
-            run.Start(agent => agent.RegisterForEvent("ServiceConfigurationMsp", (sender, args) => startRaised = true));
+            run.Db("AssetDetails", new { ShippedDate = new DateTime(2022, 3, 15) })
+               .Start(agent => agent.RegisterForEvent("ServiceConfigurationMsp", (sender, args) => startRaised = true));
 
             Assert.Equal(FirstStartJobs.OrderBy(j => j), run.Read<Dictionary<string, SchedulerConfiguration>>("Scheduler").Keys.OrderBy(j => j));
             foreach (string setting in new[] { "IsFirstServiceStart", "IsIntroduction", "IsAppUpgradeRequired", "IsMspInstall" })
@@ -31,6 +33,9 @@ namespace ServiceMsp.Tests
             Assert.True(File.Exists(run.PathOf("PackageInstalled.txt")));
             Assert.True(File.Exists(run.PathOf(CertificateUtilityExtn.PublicKeyFile)) && File.Exists(run.PathOf(CertificateUtilityExtn.PrivateKeyFile)));
             Assert.True(startRaised);
+            var device = run.Read<DeviceDetails>("DeviceDetails");
+            Assert.Equal(Environment.MachineName, device.ServiceTag);
+            Assert.Equal(new DateTime(2026, 3, 15).ToUnixTimeStamp(), device.SystemEndOfLife);
             Assert.Equal(1, run.Count("Initialize FirstServiceStartMsp complete."));
             Assert.Equal("ServiceConfigurationMsp", run.Plugin.GetAgentPluginInfo().PluginName);
             Assert.True(run.Plugin.GetAgentPluginInfo().PluginEnabled);
