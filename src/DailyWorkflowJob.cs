@@ -319,12 +319,12 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     dataFromApi = CentralDataStore.GetAllAntiVirusInstalledInformationAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 }
 
-                // When nothing is stored yet, the data counts as unchanged, so the first result is
-                // neither saved nor uploaded.
-                if (aVDetailsModelsFromApi != null && dataFromApi != null)
+                // When nothing is stored yet, the data counts as changed, so the first result is
+                // saved and uploaded.
+                if (aVDetailsModelsFromApi != null)
                 {
                     var jsonModel = JsonSerializer.Serialize(aVDetailsModelsFromApi);
-                    string jsonDbModel = JsonSerializer.Serialize(dataFromApi);
+                    string jsonDbModel = dataFromApi == null ? null : JsonSerializer.Serialize(dataFromApi);
                     // Change is found by comparing the JSON text of both objects, so property
                     // order and formatting must match for equal data to compare equal.
                     if (jsonModel != jsonDbModel)

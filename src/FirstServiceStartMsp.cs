@@ -113,7 +113,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             try
             {
-                CentralDataStore.SaveAppSettingValueAsync(DomainModel.EAppSetting.IsFirstServiceStart, "true");
+                CentralDataStore.SaveAppSettingValueAsync(DomainModel.EAppSetting.IsFirstServiceStart, "true").GetAsyncResult();
             }
             catch (Exception ex)
             {

@@ -110,9 +110,9 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             if (gpoSettings == null)
             {
                 _logger.Warning("GPO does not exist in the registry.");
-                // With no policy present, the device is marked as deployed from AD and the stored
-                // GUID is deleted. The next policy that appears then always counts as a change.
-                CentralDataStore.SaveDeploymentDetailsAsync(EAppSetting.IsDeployFromAd, "True").GetAsyncResult();
+                // With no policy present, the device is marked as not deployed from AD and the
+                // stored GUID is deleted. The next policy that appears then always counts as a change.
+                CentralDataStore.SaveDeploymentDetailsAsync(EAppSetting.IsDeployFromAd, "False").GetAsyncResult();
                 CentralDataStore.DeleteDeploymentDetailsAsync(EAppSetting.GpoGUID).GetAsyncResult();
                 return;
             }

@@ -238,6 +238,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             }
             if (ex != null)
             {
+                _logger.Error("Exception occurred while uploading the MST deployment failure logs: " + ex.Message);
                 result = false;
             }
             return result;

@@ -224,8 +224,9 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             _agent.RegisterForEvent(ECentralDataStoreEvents.OnServiceTagChanged.ToString(), ServiceTagChangedEvent);
             SaveSystemInformationToWmi();
             AutoLaunchSAC();
-            // Revocation checking is skipped only when the deployment setting parses as true.
-            CertificateUtility.CanSkipRevocationCheck = ExtensionUtility.GetBoolValueFromString(CentralDataStore.GetDeploymentDetailsAsync(EAppSetting.HasCertificateCRLAccess).ConfigureAwait(false).GetAwaiter().GetResult());
+            // Revocation checking is skipped only when the deployment setting says the device has no
+            // revocation list access; a missing setting keeps the check.
+            CertificateUtility.CanSkipRevocationCheck = !ExtensionUtility.GetBoolValueFromString(CentralDataStore.GetDeploymentDetailsAsync(EAppSetting.HasCertificateCRLAccess).ConfigureAwait(false).GetAwaiter().GetResult(), true);
 
             //Once the msp service start is executed successfully the msp ready flag is set to true
             ApplicationConstants.IsMspServiceReady = true;
@@ -518,7 +519,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             {
                 _logger.Info("VerifyUnInstallation  is started");
 
-                EventLog eventlog = new EventLog();
+                using EventLog eventlog = new EventLog();
                 eventlog.Log = "Application";
                 var dataTime = DateTime.Now;
                 var productCode = ProductCode;
@@ -569,8 +570,11 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             {
                 _fileSystemWatcher.EnableRaisingEvents = false;
                 _fileSystemWatcher.Created -= new FileSystemEventHandler(VerifyUnInstallation);
+                _fileSystemWatcher.Dispose();
                 _fileSystemWatcher = null;
             }
+            _eventWatcher?.Dispose();
+            _eventWatcher = null;
         }
 
         /// <summary>
@@ -638,6 +642,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// <param name="e">arguments for event</param>
         private void Watcher_EventRecordUnInstall(object sender, EventRecordWrittenEventArgs e)
         {
+            bool isOtherProductEvent = false;
             try
             {
                 _logger.Info("Watcher_EventRecordUnInstall  is started");
@@ -650,7 +655,8 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // The event XML is matched case-insensitively against the product code of the
                 // current project type. This tells this product's uninstall apart from other MSI
                 // activity.
-                if (e.EventRecord.ToXml().Contains(ProductCode, StringComparison.CurrentCultureIgnoreCase))
+                isOtherProductEvent = !e.EventRecord.ToXml().Contains(ProductCode, StringComparison.CurrentCultureIgnoreCase);
+                if (!isOtherProductEvent)
                 {
                     _logger.Info("ProcessUninstall is started");
                     ProcessUninstall();
@@ -662,9 +668,9 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             }
             finally
             {
-                // Runs in finally, so only the first record written is ever examined. The watcher
-                // is disposed whether or not that record matched, or even if processing threw.
-                if (_eventWatcher != null)
+                // Runs in finally, so the watcher is disposed after this product's record, or if
+                // processing threw; a record of another product keeps it watching.
+                if (_eventWatcher != null && !isOtherProductEvent)
                 {
                     _eventWatcher.Enabled = false;
                     _eventWatcher.Dispose();

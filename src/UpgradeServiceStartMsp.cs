@@ -110,7 +110,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 
                 // The completion flag and the ready flag are set only after the upgrade steps have
                 // run without throwing.
-                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.IsFullPackageUpgradeCompleted, "true");
+                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.IsFullPackageUpgradeCompleted, "true").GetAsyncResult();
                 ApplicationConstants.IsMspServiceReady = true;
                 ///In custom installer, the shortcut creation will happen even though the mst file is provided for desktop shortcut false. To make it working with the newly 
                 ///introduced useshortcut keys(useshortcut and usetaskbarshortcut), need to call it explicitly.
@@ -162,7 +162,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             CentralDataStore.SaveAppSettingValueAsync(EAppSetting.JitPMPAnonySettingsProvided, "false").GetAsyncResult();
             // The install attempt counter is reset to 0 before the version is reported.
             CentralDataStore.SaveAppSettingValueAsync(EAppSetting.FullpackageInstallAttempt, "0").AsTask().GetAwaiter().GetResult();
-            Registration.UpdateVersionAsync().AsTask().GetAwaiter().GetResult();
+            Registration?.UpdateVersionAsync().AsTask().GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         private void AssetDetails()
         {
             CentralDataStore.SaveAppSettingValueAsync(EAppSetting.AssetServerLastAttempt, "0").AsTask().GetAwaiter().GetResult();
-            Registration.GetAssetDeviceDetailsAsync().AsTask().GetAwaiter().GetResult();
+            Registration?.GetAssetDeviceDetailsAsync().AsTask().GetAwaiter().GetResult();
         }
         /// <summary>
         /// Performs the initial setup after the upgrade.

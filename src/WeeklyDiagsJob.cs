@@ -166,9 +166,13 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                         OperationType = EOperationType.HWDiagWeekly
                     });
 
-                    // Not awaited. The outcome arrives only through HwDiags_OnProgressChanged, and
-                    // exceptions thrown inside the returned task are not caught here.
-                    hwDiagsMsp.GenerateFullSysInfoAsync(fullSysInfoRequest).ConfigureAwait(false);
+                    // Not awaited. The outcome arrives through HwDiags_OnProgressChanged; a faulted
+                    // task is logged and terminates the agent as the catch below does.
+                    hwDiagsMsp.GenerateFullSysInfoAsync(fullSysInfoRequest).ContinueWith(task =>
+                    {
+                        _logger.Error("Error while requesting Full sys info file.- " + task.Exception.GetBaseException().Message);
+                        TerminateHardwareAgent();
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                 }
                 else
                 {

@@ -9,7 +9,7 @@ namespace ServiceMsp.Tests
         private const string PolicyKey = @"SOFTWARE\Policies\Torritix\DordeTorAgent\Deployment";
 
         [Fact]
-        public void HalfHourlyGroupPolicyWorkflow_AppliesANewPolicyOnce_AndMarksAdDeploymentWithoutOne()
+        public void HalfHourlyGroupPolicyWorkflow_AppliesANewPolicyOnce_AndMarksNoAdDeploymentWithoutOne()
         {
             using var run = new Run();
             run.Policy(new { DeploySoftware = true }).Registry(PolicyKey, new { PolicyGuid = "guid-1", ShortcutType = "Default" }).Start();
@@ -26,7 +26,7 @@ namespace ServiceMsp.Tests
             run.Registry(PolicyKey, null);
             run.Raise("HalfHourlyGroupPolicyWorkflow");
 
-            Assert.Equal("True", run.Value("DeploymentDetails", "IsDeployFromAd"));
+            Assert.Equal("False", run.Value("DeploymentDetails", "IsDeployFromAd"));
             Assert.Null(run.Value("DeploymentDetails", "GpoGUID"));
         }
 

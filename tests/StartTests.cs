@@ -61,6 +61,7 @@ namespace ServiceMsp.Tests
             using var run = new Run();
             run.LaterStart()
                .Db("SubClientType", EProjectType.TorritixMsp)
+               .Db("DeploymentDetails", new { HasCertificateCRLAccess = "true" })
                .Policy(new { EnableAgentInitiatedActions = true, IsDataSanitizationEnabled = true })
                .Start();
 
@@ -70,9 +71,11 @@ namespace ServiceMsp.Tests
             Assert.Equal(1, run.Count("StartEsupportServiceAsync()"));
             Assert.True(run.Agent.IsRegistered("TryToResumeSanitizationJobEvent"));
             Assert.True(ApplicationConstants_IsMspServiceReady());
+            Assert.False(CertificateUtility.CanSkipRevocationCheck);
 
-            run.Start();
+            run.Db("DeploymentDetails", new { HasCertificateCRLAccess = "false" }).Start();
             Assert.Equal(1, run.Count("InstallTorritixCertificate()"));
+            Assert.True(CertificateUtility.CanSkipRevocationCheck);
         }
 
         private static bool ApplicationConstants_IsMspServiceReady() => Torritix.DordeTor.Client.Utilities.ApplicationConstants.IsMspServiceReady;
