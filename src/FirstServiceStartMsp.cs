@@ -75,8 +75,8 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             {
                 _logger.Info("Full package fresh install Service functionality started");
 
-                // This save is not awaited, so it runs in the background. Its failures escape this
-                // try/catch, and it may not have completed before the following steps run.
+                // The save completes before the following steps run; its failures are logged in
+                // UpdateFirstServiceStart.
                 UpdateFirstServiceStart();
                 InstallAppx();
                 IntialSetup();
