@@ -223,15 +223,14 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             #region Handle Service Start & Update
             // The setting value is negated, so this flag is true when IsUpgradeServiceStart is
             // missing, unparsable or false; a fresh install with no stored setting therefore
-            // counts as a first service start. Despite its name it is logged as
-            // isFreshInstallServiceStart.
-            bool isUpgradeServiceStart = !ExtensionUtility.GetBoolValueFromString(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsUpgradeServiceStart).ConfigureAwait(false).GetAwaiter().GetResult(), false);
+            // counts as a first service start.
+            bool isFreshInstallServiceStart = !ExtensionUtility.GetBoolValueFromString(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsUpgradeServiceStart).ConfigureAwait(false).GetAwaiter().GetResult(), false);
             // Negated the same way as the line above: true unless IsUpgradeFirstServiceStart is
             // stored as true.
             bool isUpgradeFirstServiceStart = !ExtensionUtility.GetBoolValueFromString(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsUpgradeFirstServiceStart).ConfigureAwait(false).GetAwaiter().GetResult(), false);
-            _logger.Debug($"isFreshInstallServiceStart={isUpgradeServiceStart}, isUpgradeFirstServiceStart={isUpgradeFirstServiceStart}");
+            _logger.Debug($"isFreshInstallServiceStart={isFreshInstallServiceStart}, isUpgradeFirstServiceStart={isUpgradeFirstServiceStart}");
             //If tiles are not present, this is first service start even in Uprade MSI. So, combining both first service start and Upgrade condition
-            bool isFirstServiceStart = isUpgradeServiceStart || isUpgradeFirstServiceStart;
+            bool isFirstServiceStart = isFreshInstallServiceStart || isUpgradeFirstServiceStart;
             // The Upgrade registry value decides between the upgrade path and the first-install
             // path; a missing or unparsable value reads as false.
             bool isUpgrade = ExtensionUtility.GetBoolValueFromString(_registryUtility.GetPropertyValue(ERegistryKey.Upgrade.ToString(), null), false);
@@ -241,7 +240,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             // First-install tasks run only when the upgrade-start setting is not true and the
             // registry has no upgrade mark. First-install setup runs before the common service
             // start tasks, so those tasks see the freshly initialised state.
-            if (isUpgradeServiceStart && !isUpgrade)
+            if (isFreshInstallServiceStart && !isUpgrade)
             {
                 _firstServiceStartMsp.Intialization();
                 _logger.Debug("Initialize FirstServiceStartMsp complete.");
@@ -356,7 +355,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             Agent.RegisterForEvent(EScheduleEventName.HalfhourWorkflow.ToString(), Halfhourjob);
             Agent.RegisterForEvent(EScheduleEventName.OneDayWorkflow.ToString(), Onedayjob);
             Agent.RegisterForEvent(EScheduleEventName.WeeklyWorkflow.ToString(), Weeklyjob);
-            Agent.RegisterForEvent(EScheduleEventName.FourteenDaysWorkflow.ToString(), FouteenDaysJob);
+            Agent.RegisterForEvent(EScheduleEventName.FourteenDaysWorkflow.ToString(), FourteenDaysJob);
             Agent.RegisterForEvent(EScheduleEventName.OptimizeSystemNotificationJob.ToString(), ExecuteOptimizeSystemNotificationJob);
             Agent.RegisterForEvent(EScheduleEventName.WeeklyDiagsJob.ToString(), WeeklyDiagsJob);
             Agent.RegisterForEvent(ECustomEvent.OnUserSessionChange.ToString(), OnUserSessionChange);
@@ -386,7 +385,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 };
                 // PrimaryTriggerCondition.NA with an interval makes this a single run;
                 // HalfHourOnlyJob unregisters it after the first fire.
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfHourOnlyJob.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfHourOnlyJob.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -422,7 +421,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     PrimaryTriggerCondition = PrimaryTriggerCondition.Recurring,
                     TimeIntervalInMinutes = ApplicationConstants.HALF_AN_HOUR_INTERVAL_IN_MINUTES
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfhourWorkflow.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfhourWorkflow.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -445,7 +444,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     SecondaryTriggerConditions = new List<SecondaryTriggerCondition> { SecondaryTriggerCondition.First, SecondaryTriggerCondition.Tuesday, SecondaryTriggerCondition.Friday }
                     // The Monthly type is used for implementing weekly configuration both day and week.
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.WeeklyDiagsJob.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.WeeklyDiagsJob.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -465,7 +464,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     PrimaryTriggerCondition = PrimaryTriggerCondition.NA,
                     TimeIntervalInMinutes = ApplicationConstants.HALF_AN_HOUR_INTERVAL_IN_MINUTES
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfHourlyGroupPolicyWorkflow.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.HalfHourlyGroupPolicyWorkflow.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -504,7 +503,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     PrimaryTriggerCondition = PrimaryTriggerCondition.Recurring,
                     TimeIntervalInMinutes = ApplicationConstants.ONEDAY_INTERVAL_IN_MINUTES
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.OneDayWorkflow.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.OneDayWorkflow.ToString(), default).GetAsyncResult(false);
 
             }
             catch (Exception e)
@@ -534,7 +533,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     PrimaryTriggerCondition = PrimaryTriggerCondition.Recurring,
                     TimeIntervalInMinutes = ApplicationConstants.WEEKLY_INTERVAL_IN_MINUTES
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.WeeklyWorkflow.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.WeeklyWorkflow.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -555,7 +554,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void FouteenDaysJob(object sender, EventManagerArgs e)
+        private void FourteenDaysJob(object sender, EventManagerArgs e)
         {
             _fourteenDaysWorkFlowJob.Intialization();
         }
@@ -583,7 +582,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     PrimaryTriggerCondition = PrimaryTriggerCondition.Recurring,
                     TimeIntervalInMinutes = ApplicationConstants.FOURTEEN_DAYS_INTERVAL_IN_MINUTES
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.FourteenDaysWorkflow.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.FourteenDaysWorkflow.ToString(), default).GetAsyncResult(false);
             }
             catch (Exception e)
             {
@@ -699,7 +698,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     SecondaryTriggerConditions = new List<SecondaryTriggerCondition> { SecondaryTriggerCondition.Twenty_Eigth },
                     TimeIntervalInMinutes = 40320
                 };
-                bool result = Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.OptimizeSystemNotificationJob.ToString(), default).GetAsyncResult(false);
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheduleEventName.OptimizeSystemNotificationJob.ToString(), default).GetAsyncResult(false);
                 _logger.Info("Registered optimize system notification job with the scheduler");
             }
             catch (Exception e)
@@ -772,7 +771,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             var projectType = EProjectType.OEM;
             var installDetails = await CentralDataStore.GetInstallDetailsAsync();
             var subClientType = await CentralDataStore.GetSubClientTypeAsync();
-            bool isAlertNotificationNotSending = true;
+            bool isNotificationAllowed = true;
 
             if (installDetails != null)
             {
@@ -804,19 +803,19 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // True when any of critical, warning, recommended or optional alerts is enabled.
                 // Example: only informational and PIB enabled gives false here; the check below
                 // then returns true via informational.
-                isAlertNotificationNotSending = enableCriticalAlertNotification ||
-                                                enableWarningAlertNotification ||
-                                                enableRecommendedAlertNotification ||
-                                                enableOptionalAlertNotification;
+                isNotificationAllowed = enableCriticalAlertNotification ||
+                                        enableWarningAlertNotification ||
+                                        enableRecommendedAlertNotification ||
+                                        enableOptionalAlertNotification;
 
                 // Informational alerts count only when PIB alerts are enabled and no higher alert
                 // type is.
-                if (!isAlertNotificationNotSending && enablePIBAlertNotification)
+                if (!isNotificationAllowed && enablePIBAlertNotification)
                 {
-                    isAlertNotificationNotSending = enableInformationalAlertNotification;
+                    isNotificationAllowed = enableInformationalAlertNotification;
                 }
             }
-            return isAlertNotificationNotSending;
+            return isNotificationAllowed;
         }
 
         /// <summary>
@@ -877,7 +876,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     break;
             }
             // No value maps to DateTime.MinValue, which always falls outside the window.
-            lastScanTimeStamp = lastModifiedTime.HasValue ? Convert.ToInt64(lastModifiedTime).ConvertToSystemDateTimeFromUnixTimeStamp() : DateTime.MinValue;
+            lastScanTimeStamp = lastModifiedTime.HasValue ? lastModifiedTime.Value.ConvertToSystemDateTimeFromUnixTimeStamp() : DateTime.MinValue;
             if (lastScanTimeStamp >= startDate && lastScanTimeStamp <= endDate)
             {
                 isScanPerfomedWithinThreeDays = true;
