@@ -352,12 +352,12 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 if (installDetails != null && !string.IsNullOrWhiteSpace(installDetails.Build) && !installDetails.Build.Equals(Convert.ToString(EEnvironmentType.ITG), StringComparison.InvariantCultureIgnoreCase))
                     return;
 
-                var cacheServiceTag = CentralDataStore.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                var cachedDetails = CentralDataStore.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 var currentDetails = _deviceDetailsProvider.GetDeviceDetails();
                 // The cached tag is compared with the trimmed current tag, ignoring case. A
                 // mismatch wipes local data and exits without saving the new details. Only a match
                 // refreshes the stored device details.
-                if (!cacheServiceTag.ServiceTag.Equals(currentDetails.ServiceTag?.Trim(), StringComparison.InvariantCultureIgnoreCase))
+                if (!cachedDetails.ServiceTag.Equals(currentDetails.ServiceTag?.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     _logger.Info("ServiceTag change detected, started clearing all data");
                     TriggerServiceTagChangeActions();
@@ -521,14 +521,14 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 
                 using EventLog eventlog = new EventLog();
                 eventlog.Log = "Application";
-                var dataTime = DateTime.Now;
+                var currentTime = DateTime.Now;
                 var productCode = ProductCode;
                 // Scans Application log entries from the last 8 minutes. For example, a marker
                 // file seen at 10:00 matches entries stamped after 9:52 and up to 10:00. An entry
                 // qualifies when it is Information level or comes from MsiInstaller, and its
                 // message contains the product code.
                 var installerUnInstallEvent = eventlog.Entries.Cast<EventLogEntry>().
-                    Where(x => x.TimeGenerated > dataTime.AddMinutes(-08) && x.TimeGenerated <= dataTime).
+                    Where(x => x.TimeGenerated > currentTime.AddMinutes(-8) && x.TimeGenerated <= currentTime).
                     Where(x => x.EntryType == EventLogEntryType.Information || x.Source == "MsiInstaller").
                      Where(x => x.Message.Contains(productCode));
                 // The query is lazy, so Count() is what actually walks the log. No recent match
@@ -590,14 +590,14 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // an uninstall is in progress.
                 ApplicationConstants.UninstallTriggered = true;
 
-                INotificationManager _notificationManager = _pluginResolver.GetInternalPlugin(_agent, typeof(INotificationManager)) as INotificationManager;
+                INotificationManager notificationManager = _pluginResolver.GetInternalPlugin(_agent, typeof(INotificationManager)) as INotificationManager;
                 // Notification clearing is started but not awaited.
-                _notificationManager.ClearAllToastNotificationsAsync();
+                notificationManager.ClearAllToastNotificationsAsync();
                 _logger.Info("UnInstallAppx is started now");
                 _mspUtility.UnInstallAppx();
                 DeRegisteringDlls();
                 DeleteAutoUpdateScheduledTask();
-                DeleteCertertificate("DordeTor");
+                DeleteCertificate("DordeTor");
                 Wmi.ClearAllLogsAsync().GetAsyncResult();
                 Wmi.UninstallWmiClassesAsync().GetAsyncResult();
                 // Collections are uploaded and a token is fetched before deregistration, while the
@@ -702,11 +702,11 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // Uses the SysWOW64 copy of regsvr32. Because this path is absolute, Path.Combine
                 // below returns it unchanged. The arguments /u /s unregister the COM host
                 // silently.
-                var fileNameRegsvr32 = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SysWOW64\\regsvr32.exe");
-                var appDataPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%");
-                var argumentDeployEncrption = $"\"" + appDataPath +
+                var fileNameRegsvr32 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SysWOW64\\regsvr32.exe");
+                var programFilesPath = Environment.ExpandEnvironmentVariables("%ProgramW6432%");
+                var argumentDeployEncryption = "\"" + programFilesPath +
                     "\\TORRITIX\\DordeTorAgent\\bin\\Torritix.DordeTor.Client.Agent.DeploymentFileEncryption.comhost.dll\" /u /s";
-                _serviceWindowLauncher.StartProcess(Path.Combine(Environment.SystemDirectory, fileNameRegsvr32), argumentDeployEncrption, false, null, null);
+                _serviceWindowLauncher.StartProcess(Path.Combine(Environment.SystemDirectory, fileNameRegsvr32), argumentDeployEncryption, false, null, null);
             }
             catch (Exception ex)
             {
@@ -714,7 +714,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             }
         }
 
-        private void DeleteCertertificate(string certName)
+        private void DeleteCertificate(string certName)
         {
             try
             {
@@ -864,7 +864,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             try
             {
                 _logger.Info("Attempting to clean up file and logs.");
-                var dirsToDelete = (new List<string>()
+                var dirsToDelete = new List<string>()
                 {
                     Path.Combine(programDataDirectoryPath, "ClickFeed"),
                     Path.Combine(programDataDirectoryPath, "Downloads", "Config"),
@@ -876,7 +876,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     Path.Combine(programDataDirectoryPath, "logs", "installer"),
                     Path.Combine(programDataDirectoryPath, "logs", "OsRecovery"),
                     Path.Combine(programDataDirectoryPath, "logs", "SoftwareActivity")
-                }).Cast<String>();
+                };
 
                 // Only folders that exist are processed. Files are removed first, then each
                 // subfolder recursively, while the listed folder itself is kept.
@@ -901,16 +901,16 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             try
             {
                 _logger.Info("Updating registry for service tag change.");
-                string isFirstServiceStart = "FirstServiceStart";
-                string isUpgradeValue = "IsUpgrade";
-                string firstTimeStartDateValue = _registryUtility.GetPropertyValue(isFirstServiceStart);
+                string firstServiceStartValueName = "FirstServiceStart";
+                string isUpgradeValueName = "IsUpgrade";
+                string firstServiceStartValue = _registryUtility.GetPropertyValue(firstServiceStartValueName);
                 // FirstServiceStart is written only when it does not already read as true.
                 // IsUpgrade is always reset to false.
-                if (!ExtensionUtility.GetBoolValueFromString(firstTimeStartDateValue))
+                if (!ExtensionUtility.GetBoolValueFromString(firstServiceStartValue))
                 {
-                    _registryUtility.SetPropertyValue(isFirstServiceStart, "true");
+                    _registryUtility.SetPropertyValue(firstServiceStartValueName, "true");
                 }
-                _registryUtility.SetPropertyValue(isUpgradeValue, "false");
+                _registryUtility.SetPropertyValue(isUpgradeValueName, "false");
             }
             catch (Exception ex)
             {
