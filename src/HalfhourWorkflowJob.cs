@@ -25,7 +25,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 
         private readonly ILogger _logger = LogManager.GetLogger(typeof(HalfhourWorkflowJob));
 
-        private readonly Microsoft.Extensions.DependencyInjection.ServiceProvider serviceProvider;
+        private readonly ServiceProvider serviceProvider;
 
         private readonly IHelper helper;
 
@@ -109,7 +109,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             DPPScheduledScanNotification();
             
             //Schedule to upload Update Registration Failure.
-            ScheduleToUploadDebugLogOnMstDeploymentFailue(CentralDataStore);
+            ScheduleToUploadDebugLogOnMstDeploymentFailure(CentralDataStore);
         }
 
         private void DPPScheduledScanNotification()
@@ -136,10 +136,10 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 {
                     // The takeover flag must read true before pushing; once pushed, it is reset to
                     // false so the same device is not pushed again every half hour.
-                    bool isStatusUploadedOnce = Convert.ToBoolean(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.DPPScheduledScanNotificationTakenOver).GetAsyncResult());
-                    if (isStatusUploadedOnce == false)
+                    bool isNotificationTakenOver = Convert.ToBoolean(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.DPPScheduledScanNotificationTakenOver).GetAsyncResult());
+                    if (isNotificationTakenOver == false)
                     {
-                        _logger.Debug("No Virus or Malware Found. DPP Scheduled Scan Notification will not be Pushed. "+ isStatusUploadedOnce);
+                        _logger.Debug("No Virus or Malware Found. DPP Scheduled Scan Notification will not be Pushed. "+ isNotificationTakenOver);
                         return;
                     }
                     _logger.Info("Trigger Torritix Privacy Protect Scheduled Scan Notification");
@@ -165,7 +165,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             {
                 // A queue id above zero means the notification was queued; only then are the
                 // takeover and status flags updated, so a failed queue is retried next run.
-                if (NotificationManager.ProcessNotificationAsync(ENotificationName.UpdateScheduleScan).GetAsyncResult().QueueId > default(long))
+                if (NotificationManager.ProcessNotificationAsync(ENotificationName.UpdateScheduleScan).GetAsyncResult().QueueId > 0)
                 {
                     NotificationManager.UpdateInBuiltTakeoverNotificationActionAsync(ETakeOverNotification.TorritixPrivacyProtectNoAVDevice.ToString(), EActionTaken.PushedToBackEnd, 0).GetAsyncResult();
                     CentralDataStore.SaveAppSettingValueAsync(EAppSetting.IsDPPScheduledScanStatusUploaded, "true").GetAsyncResult();
@@ -204,12 +204,11 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// Scheduled uploading for logs related to MST Deployment failure
         /// </summary>
         /// <param name="dataStore">CentralDataStore</param>
-        private bool ScheduleToUploadDebugLogOnMstDeploymentFailue(ICentralDataStore dataStore)
+        private bool ScheduleToUploadDebugLogOnMstDeploymentFailure(ICentralDataStore dataStore)
         {
             // Returns true only when the failure events were found, logs were sent and the setting
             // was cleared; any exception forces false.
             bool result = false;
-            Exception ex = null;
             try
             {
                 if (dataStore == null)
@@ -232,11 +231,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 //reset the event id
                 result = dataStore.SaveAppSettingValueAsync(EAppSetting.StartupRegistrationFailureEvents, string.Empty).ConfigureAwait(false).GetAwaiter().GetResult();
             }
-            catch (Exception ex0)
-            {
-                ex = ex0;
-            }
-            if (ex != null)
+            catch (Exception ex)
             {
                 _logger.Error("Exception occurred while uploading the MST deployment failure logs: " + ex.Message);
                 result = false;
