@@ -301,22 +301,22 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// Compares the incoming model values from api with model in ST Side.
         /// </summary>
         /// <param name="aVDetailsModelsFromApi">Anti Virus Model from API</param>
-        /// <param name="Type">Anti Virus API Type</param>
+        /// <param name="apiType">Anti Virus API Type</param>
         /// <returns>True if the stored data differs from the API data.</returns>
-        private bool CompareObjectsforMatching<T>(T aVDetailsModelsFromApi, string Type)
+        private bool CompareObjectsforMatching<T>(T aVDetailsModelsFromApi, string apiType)
         {
-            bool isModelComparisionMatched = false;
+            bool isModelChanged = false;
             try
             {
                 _logger.Debug($"CompareObjectsforMatching method started.");
-                dynamic dataFromApi = null;  
-                if (Type.Equals("McAfeeDetails"))
+                dynamic dataFromDb = null;  
+                if (apiType.Equals("McAfeeDetails"))
                 {
-                    dataFromApi = CentralDataStore.GetMcAfeeAntiVirusInstalledDataAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    dataFromDb = CentralDataStore.GetMcAfeeAntiVirusInstalledDataAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 }
-                else if (Type.Equals("AVSummary"))
+                else if (apiType.Equals("AVSummary"))
                 {
-                    dataFromApi = CentralDataStore.GetAllAntiVirusInstalledInformationAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    dataFromDb = CentralDataStore.GetAllAntiVirusInstalledInformationAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 }
 
                 // When nothing is stored yet, the data counts as changed, so the first result is
@@ -324,14 +324,14 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 if (aVDetailsModelsFromApi != null)
                 {
                     var jsonModel = JsonSerializer.Serialize(aVDetailsModelsFromApi);
-                    string jsonDbModel = dataFromApi == null ? null : JsonSerializer.Serialize(dataFromApi);
+                    string jsonDbModel = dataFromDb == null ? null : JsonSerializer.Serialize(dataFromDb);
                     // Change is found by comparing the JSON text of both objects, so property
                     // order and formatting must match for equal data to compare equal.
                     if (jsonModel != jsonDbModel)
                     {
                         // Sets both the return value and the shared flag that decides whether the
                         // upload runs later.
-                        dppAntiVirusDataChanged = isModelComparisionMatched = true;
+                        dppAntiVirusDataChanged = isModelChanged = true;
                     }
                 }
             }
@@ -339,7 +339,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             {
                 _logger.Error($"Exception thrown while comparing objects CompareObjectsforMatching :{ex.Message}");
             }
-            return isModelComparisionMatched;
+            return isModelChanged;
         }
 
         /// <summary>
@@ -370,7 +370,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // The change flag is reset before both comparisons run, so an upload happens only
                 // if the product list or the subscription data differs in this run.
                 dppAntiVirusDataChanged = false;
-                List<AVDetailsModel> avProductlst = new List<AVDetailsModel>();
+                List<AVDetailsModel> avProductList = new List<AVDetailsModel>();
                 XmlDocument xmlDoc = new XmlDocument() { XmlResolver = null };
                 xmlDoc.LoadXml(installedAntiVirusInfoTuple.Item1);
 
@@ -389,19 +389,19 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     };
                     // The match ignores case so any spelling of the vendor name marks the product.
                     avProductModel.IsMcAfeeAV = avProductModel.ProductName.Contains("mcafee", StringComparison.InvariantCultureIgnoreCase);
-                    avProductlst.Add(avProductModel);
+                    avProductList.Add(avProductModel);
                 }
 
                 // An empty product list is never saved, so a stored list outlives a scan that
                 // returns no products.
-                if (avProductlst.Count > 0 && CompareObjectsforMatching(avProductlst, "AVSummary"))
+                if (avProductList.Count > 0 && CompareObjectsforMatching(avProductList, "AVSummary"))
                 {
-                    CentralDataStore.SaveAntiVirusInformationAsync(avProductlst).ConfigureAwait(false).GetAwaiter().GetResult();
+                    CentralDataStore.SaveAntiVirusInformationAsync(avProductList).ConfigureAwait(false).GetAwaiter().GetResult();
                 }
 
                 // The subscription is queried only when a listed product name contains "mcafee" in
                 // any case; otherwise the stored subscription data is deleted.
-                if (avProductlst.Exists((mcafee) => mcafee.ProductName.Contains("mcafee", StringComparison.InvariantCultureIgnoreCase)))
+                if (avProductList.Exists((mcafee) => mcafee.ProductName.Contains("mcafee", StringComparison.InvariantCultureIgnoreCase)))
                 {
                     McAfeeSubscriptionModel mcAfeeSubscriptionModels = GetMcAfeeAntiVirusInformation(out long mcAfeeApiReturnValue);
                     SavingMcAfeeSubscriptionModels(mcAfeeSubscriptionModels, mcAfeeApiReturnValue);
