@@ -93,11 +93,11 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 // shortcut.
                 if (isuserAdmin || string.Equals(userRole, "ALLUSERS", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    _logger.Debug($"Can Create Shortcut : {true}");
+                    _logger.Debug("Can Create Shortcut : True");
                     return true;
                 }
 
-                _logger.Debug($"Can Create Shortcut : {false}");
+                _logger.Debug("Can Create Shortcut : False");
                 return false;
             }
 

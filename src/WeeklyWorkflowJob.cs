@@ -103,7 +103,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             }
             catch (Exception ex)
             {
-                _logger.Error($"Error while Purging LOG Files in Log Directory Older Than {90} Days. {ex.Message}");
+                _logger.Error($"Error while Purging LOG Files in Log Directory Older Than 90 Days. {ex.Message}");
             }
         }
 
@@ -158,7 +158,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             try
             {
-                _logger.Info($"Purge dataBase for records which are more than {180} days old");
+                _logger.Info("Purge dataBase for records which are more than 180 days old");
                 // Every call waits for completion in order; any throw skips all later table purges
                 // in this run.
                 CentralDataStore.DeleteAntiVirusDetailsAsync(180).GetAsyncResult(false);
