@@ -44,7 +44,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
 
                 // Checked again after the retries, since the policy returns the last result even
                 // when it is still not enabled; callers receive null then.
-                if ((plugin is not null ? plugin.GetAgentPluginInfo().PluginEnabled : false) is true)
+                if (plugin is not null && plugin.GetAgentPluginInfo().PluginEnabled)
                 {
                     return plugin;
                 }
@@ -226,7 +226,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 {
                     PrimaryTriggerCondition = PrimaryTriggerCondition.RunEveryTimeAfterTimeInterval,
                     SecondaryTriggerConditions = new List<SecondaryTriggerCondition>() { SecondaryTriggerCondition.LogonAfterTimeExpiry },
-                    TimeIntervalInMinutes = 30
+                    TimeIntervalInMinutes = ApplicationConstants.HALF_AN_HOUR_INTERVAL_IN_MINUTES
                 };
                 // Only updates a schedule that already exists; none is created here.
                 Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, scheduleName, 0, false).GetAsyncResult();
