@@ -41,18 +41,18 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// <summary>
         /// Constructor for the Msp Utility
         /// </summary>
-        /// <param name="appxDeploymentUtilit"></param>
+        /// <param name="appxDeploymentUtility"></param>
         /// <param name="serviceWindowLauncher"></param>
         /// <param name="certificateUtility"></param>
         /// <param name="appxHelper"></param>
         /// <param name="pluginResolver"></param>
-        public MspUtility(IAppxDeploymentUtility appxDeploymentUtilit,
+        public MspUtility(IAppxDeploymentUtility appxDeploymentUtility,
             IServiceWindowLauncher serviceWindowLauncher,
             ICertificateUtility certificateUtility,
             IAppxHelper appxHelper,
             IPluginResolver pluginResolver)
         {
-            _appxDeploymentUtility = appxDeploymentUtilit;
+            _appxDeploymentUtility = appxDeploymentUtility;
             _serviceWindowLauncher = serviceWindowLauncher;
             _certificateUtility = certificateUtility;
             _appxHelper = appxHelper;
@@ -268,13 +268,13 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             }
             else if (assetDetails != null)
             {
-                var assetInfo = assetDetails.ShippedDate;
+                var shippedDate = assetDetails.ShippedDate;
                 // A ShippedDate still at DateTime.MinValue means no date was recorded, and the
                 // result stays 0.
-                if (assetInfo.Date != DateTime.MinValue.Date)
+                if (shippedDate.Date != DateTime.MinValue.Date)
                 {
-                    var assetInfoOnly = assetDetails.ShippedDate.Date;
-                    systemEndOfLifeTimeStamp = assetInfoOnly.AddYears(modelTermYears).ToUnixTimeStamp();
+                    var shippedDateOnly = assetDetails.ShippedDate.Date;
+                    systemEndOfLifeTimeStamp = shippedDateOnly.AddYears(modelTermYears).ToUnixTimeStamp();
                 }
             }
             _logger.Info("systemEOLTimeStamp" + systemEndOfLifeTimeStamp);

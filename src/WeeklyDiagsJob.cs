@@ -149,7 +149,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                     {
                         RequestDetails = new RequestDetails
                         {
-                            RequestId = FullSysInfoUtility.RequestGuid.ToString(),
+                            RequestId = FullSysInfoUtility.RequestGuid,
                             ScanSource = EScanSource.Periodic,
                             LaunchContext = ELaunchContext.Periodic
                         }
@@ -386,7 +386,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// <param name="response">Event data</param>
         private void OnProgressChangeEvent(object sender, MessageResponse response)
         {
-            // his event exists to terminate agent once Incident/AppCrash response has been sent. Terminate agent
+            // This event exists to terminate agent once Incident/AppCrash response has been sent. Terminate agent
             TerminateHardwareAgent();
         }
 
@@ -411,14 +411,14 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             _logger.Info("Full SysInfo file upload started");
             // Month and day are joined without padding or a separator. 11 January and 1 November
             // both give "111", and a same-day run overwrites the file through the move below.
-            string FullSysInfoBasePath_Timestamp = "full_sysinfo_base_" + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString()
+            string timeBasedFullSysInfoBaseFileName = "full_sysinfo_base_" + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString()
                                                     + Path.GetExtension(fullSysInfoBasePath);
-            string TimeBasedFullSysInfoBasePath = Path.Combine(Path.GetDirectoryName(fullSysInfoBasePath), FullSysInfoBasePath_Timestamp);
+            string timeBasedFullSysInfoBasePath = Path.Combine(Path.GetDirectoryName(fullSysInfoBasePath), timeBasedFullSysInfoBaseFileName);
             // Moving, rather than copying, consumes the generated file, so no separate delete is
             // needed on this path.
-            File.Move(fullSysInfoGeneratedPath, TimeBasedFullSysInfoBasePath, true);
+            File.Move(fullSysInfoGeneratedPath, timeBasedFullSysInfoBasePath, true);
             //Upload the fullsysinfo file to get base id
-            if (!string.IsNullOrWhiteSpace(FileUpload.UploadFullSysInfoAsync(TimeBasedFullSysInfoBasePath, false).ConfigureAwait(false).GetAwaiter().GetResult()?.FusId))
+            if (!string.IsNullOrWhiteSpace(FileUpload.UploadFullSysInfoAsync(timeBasedFullSysInfoBasePath, false).ConfigureAwait(false).GetAwaiter().GetResult()?.FusId))
             {
                 _logger.Info("SysInfo flow delete operation : fullSysInfoBasePath is getting deleted as its old name. fullSysInfoBasePath="
                     + fullSysInfoBasePath);
@@ -429,10 +429,10 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             else
             {
                 _logger.Info("SysInfo flow delete operation : timeBasedFullSysInfoBasePath is getting deleted as fileupload failed. timeBasedFullSysInfoBasePath="
-                    + TimeBasedFullSysInfoBasePath + " ");
+                    + timeBasedFullSysInfoBasePath + " ");
                 // Drops the renamed copy on failure, so the generated inventory is lost for this
                 // run.
-                FileUtility.DeleteFile(TimeBasedFullSysInfoBasePath);
+                FileUtility.DeleteFile(timeBasedFullSysInfoBasePath);
             }
             
         }
