@@ -53,7 +53,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             _serviceWindowLauncher = serviceWindowLauncher;
             // Initializing IKeyCodeConverter object to ensure there is no more initialization done during regular DordeTor MSP flow.
             ServiceProvider serviceProvider = MspDependencyResolver.GetInstance().Register();
-            IKeyCodeConverter keyCodeConverter = serviceProvider.GetService<IKeyCodeConverter>();
+            serviceProvider.GetService<IKeyCodeConverter>();
             _deviceDetailsProvider = serviceProvider.GetService<IDeviceDetailsProvider>();
             _mspUtility = serviceProvider.GetService<IMspUtility>();
         }
@@ -65,8 +65,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IPolicyManager));
-                return instance as IPolicyManager;
+                return PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IPolicyManager)) as IPolicyManager;
             }
         }
 
@@ -77,8 +76,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ICentralDataStore));
-                return instance as ICentralDataStore;
+                return PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
             }
         }
 
@@ -89,8 +87,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ISharedPlugin));
-                return instance as ISharedPlugin;
+                return PluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ISharedPlugin)) as ISharedPlugin;
             }
         }
 

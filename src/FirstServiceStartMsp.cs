@@ -26,8 +26,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ICentralDataStore));
-                return instance as ICentralDataStore;
+                return _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ICentralDataStore)) as ICentralDataStore;
             }
         }
 
@@ -35,8 +34,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IScheduler));
-                return instance as IScheduler;
+                return _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IScheduler)) as IScheduler;
             }
         }
 
@@ -44,8 +42,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IRegistrationManager));
-                return instance as IRegistrationManager;
+                return _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(IRegistrationManager)) as IRegistrationManager;
             }
         }
 
@@ -53,8 +50,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         {
             get
             {
-                IPluginController instance = _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ISharedPlugin));
-                return instance as ISharedPlugin;
+                return _pluginResolver.GetInternalPlugin(ServiceConfigurationMsp.Agent, typeof(ISharedPlugin)) as ISharedPlugin;
             }
         }
 

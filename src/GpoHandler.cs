@@ -51,7 +51,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
             _gpoRegistryReader = gpoRegistryReader;
             // Resolves the key-code converter so it is initialised. The result is not kept.
             ServiceProvider serviceProvider = MspDependencyResolver.GetInstance().Register();
-            IKeyCodeConverter keyCodeConverter = serviceProvider.GetService<IKeyCodeConverter>();
+            serviceProvider.GetService<IKeyCodeConverter>();
         }
 
         /// <summary>
@@ -69,20 +69,20 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
                 DisableRegistryAccessForNonAdmin(groupPolicyRegistryKey);
                 // The watcher is built for modify events with the value "1". The log line that
                 // follows shows the watched key with ".1" appended.
-                GpoMonitor fileWatcher = new GpoMonitor(groupPolicyRegistryKey, ERegistryEventType.Modified, "1");
+                GpoMonitor registryWatcher = new GpoMonitor(groupPolicyRegistryKey, ERegistryEventType.Modified, "1");
                 _logger.Info("Initializing Registry Watcher | Key: " + groupPolicyRegistryKey + ".1");
-                status = fileWatcher.Start();
+                status = registryWatcher.Start();
                 if (status)
                 {
                     // Each handler is removed before it is added so that it is never attached
                     // twice to the same watcher. Handlers are attached only after the watcher has
                     // started successfully.
-                    fileWatcher.OnCreated -= Watcher_OnCreated;
-                    fileWatcher.OnCreated += Watcher_OnCreated;
-                    fileWatcher.OnRemoved -= Watcher_OnRemoved;
-                    fileWatcher.OnRemoved += Watcher_OnRemoved;
-                    fileWatcher.OnModified -= Watcher_OnModified;
-                    fileWatcher.OnModified += Watcher_OnModified;
+                    registryWatcher.OnCreated -= Watcher_OnCreated;
+                    registryWatcher.OnCreated += Watcher_OnCreated;
+                    registryWatcher.OnRemoved -= Watcher_OnRemoved;
+                    registryWatcher.OnRemoved += Watcher_OnRemoved;
+                    registryWatcher.OnModified -= Watcher_OnModified;
+                    registryWatcher.OnModified += Watcher_OnModified;
                 }
                 _logger.Info("<< SetUp registry watcher for GroupPolicy. ");
             }
@@ -145,7 +145,7 @@ namespace Torritix.DordeTor.Client.Plugin.ServiceMsp
         /// <summary>
         /// The event raised when registry change observed on ActiveDirectory Key modified.
         /// </summary>
-        /// <param name="sender">The FileWatcher</param>
+        /// <param name="sender">The registry watcher</param>
         /// <param name="e">FileWatcherEventArgs</param>
         private void Watcher_OnModified(object sender, EventArgs e)
         {
